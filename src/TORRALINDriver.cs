@@ -760,7 +760,10 @@ namespace CalriMex
                 PrintDocument InputParams = XMLDeserializer<PrintDocument>.Deserialize(DocumentPackage);
 
                 if (InputParams.Positions.Barcode.Count(x => x.BarcodeType != "QR") != 0)                
+                {
+                    ErrorCode = 2;
                     return false;
+                }
 
                 //пробелы
                 Strings.Add(string.Empty);
