@@ -7,7 +7,7 @@ namespace CalriMex
     /// </summary>
     public static class KeyReader
     {
-        public const string FileName = "TORRALINDriver.key";
+        private const string FileName = "TORRALINDriver.key";
 
         /// <summary>
         /// Читает ключ из файла рядом с библиотекой драйвера; без файла ключ пуст

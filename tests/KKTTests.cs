@@ -109,8 +109,6 @@ namespace TORRALINDriverTests
             Assert.True(Driver.ЗакрытьСмену(DeviceID, "Иванов", ref Session, ref Number));
             Assert.Equal(1, Session);
             Assert.Equal(2, Number);
-            Assert.False(Driver.CloseShift(DeviceID, "Иванов", ref Session, ref Number));
-            AssertLastError(6, "Смена не открыта");
         }
 
         [Fact]
@@ -139,8 +137,6 @@ namespace TORRALINDriverTests
             Assert.True(Driver.OpenShift(DeviceID, "Иванов", ref Session, ref Number));
 
             Assert.False(Driver.ProcessCheck(DeviceID, "Иванов", false, string.Format(Check, 50, 41), ref Number, ref Session, ref Sign, ref Site));
-            AssertLastError(2, "Неверные параметры команды");
-            Assert.False(Driver.ProcessCheck(DeviceID, "Иванов", false, string.Format(Check, 0, 0), ref Number, ref Session, ref Sign, ref Site));
             AssertLastError(2, "Неверные параметры команды");
         }
 

@@ -91,6 +91,7 @@ namespace CalriMex.Stubs
     class KKT
     {
         static readonly Encoding Text = Encoding.GetEncoding(1251);
+        //строки регистрации в порядке драйвера; четвёртую драйвер шлёт пробелом
         static readonly string[] Fields = { "OrganizationName", "VATIN", "AddressSettle", "", "KKTNumber", "OFDVATIN", "OFDOrganizationName" };
 
         string[] Registration = new string[Fields.Length];
