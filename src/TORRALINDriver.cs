@@ -286,7 +286,7 @@ namespace CalriMex
         {
             try
             {
-                System.IO.Ports.SerialPort Port = Devices[PortName];
+                System.IO.Ports.SerialPort Port = Devices[DeviceID];
 
                 //отправляем команду
                 byte[] Input = Interface.CommandGenerator.GetCommand(Interface.Command.GetParametersKKT);
@@ -325,7 +325,7 @@ namespace CalriMex
         {
             try
             {
-                System.IO.Ports.SerialPort Port = Devices[PortName];
+                System.IO.Ports.SerialPort Port = Devices[DeviceID];
                 byte[] Input = null;
 
                 if (OperationType == 1 || OperationType == 2)
@@ -428,7 +428,7 @@ namespace CalriMex
         {
             try
             {
-                System.IO.Ports.SerialPort Port = Devices[PortName];
+                System.IO.Ports.SerialPort Port = Devices[DeviceID];
 
                 //отправляем команду
                 List<byte> CashierNameArray = System.Text.Encoding.GetEncoding(1251).GetBytes(CashierName).ToList();
@@ -471,7 +471,7 @@ namespace CalriMex
         {
             try
             {
-                System.IO.Ports.SerialPort Port = Devices[PortName];
+                System.IO.Ports.SerialPort Port = Devices[DeviceID];
 
                 //отправляем команду
                 List<byte> CashierNameArray = System.Text.Encoding.GetEncoding(1251).GetBytes(CashierName).ToList();
@@ -515,12 +515,35 @@ namespace CalriMex
             try
             {
                 CheckPackage InputParams = XMLDeserializer<CheckPackage>.Deserialize(CheckPackage);                               
-                System.IO.Ports.SerialPort Port = Devices[PortName];
+                System.IO.Ports.SerialPort Port = Devices[DeviceID];
                 List<byte> Params = new List<byte>();
 
                 byte[] Input;
                 byte[] Output;
                 int TmpValue;
+
+                #region Проверка итога
+                decimal TotalValue = 0;
+                int NotZeroCounter = 0;
+                TotalValue += InputParams.Payments.Cash;
+                if (InputParams.Payments.Cash != 0)
+                    NotZeroCounter += 1;
+                TotalValue += InputParams.Payments.CashLessType1;
+                if (InputParams.Payments.CashLessType1 != 0)
+                    NotZeroCounter += 1;
+                TotalValue += InputParams.Payments.CashLessType2;
+                if (InputParams.Payments.CashLessType2 != 0)
+                    NotZeroCounter += 1;
+                TotalValue += InputParams.Payments.CashLessType3;
+                if (InputParams.Payments.CashLessType3 != 0)
+                    NotZeroCounter += 1;
+
+                if (NotZeroCounter != 1)
+                {
+                    ErrorCode = 2;
+                    return false;
+                }
+                #endregion
 
                 #region Начало чека
                 Params.Add((byte)InputParams.Parameters.PaymentType);
@@ -618,29 +641,7 @@ namespace CalriMex
                     #region Закрытие чека
                     if (Output[0] == 0)
                     {
-                        #region Проверка итога
                         Params.Clear();
-
-                        decimal TotalValue = 0;
-                        int NotZeroCounter = 0;
-                        TotalValue += InputParams.Payments.Cash;
-                        if (InputParams.Payments.Cash != 0)
-                            NotZeroCounter += 1;
-                        TotalValue += InputParams.Payments.CashLessType1;
-                        if (InputParams.Payments.CashLessType1 != 0)
-                            NotZeroCounter += 1;
-                        TotalValue += InputParams.Payments.CashLessType2;
-                        if (InputParams.Payments.CashLessType2 != 0)
-                            NotZeroCounter += 1;
-                        TotalValue += InputParams.Payments.CashLessType3;
-                        if (InputParams.Payments.CashLessType3 != 0)
-                            NotZeroCounter += 1;
-
-                        if (NotZeroCounter != 1)
-                        {
-                            ErrorCode = 2;
-                            return false;
-                        }
 
                         TmpValue = (int)(TotalValue * 100);
                         Params.Add((byte)(TmpValue >> 24));
@@ -660,7 +661,6 @@ namespace CalriMex
                         Params.Add(0x00);
 
                         Params.AddRange(KeyReader.GetKey());
-                        #endregion
 
                         Input = Interface.CommandGenerator.GetCommand(Interface.Command.CloseCheck, Params.ToArray());                        
                         Port.Write(Input, 0, Input.Length);
@@ -684,26 +684,33 @@ namespace CalriMex
                             AddressSiteInspections = "www.nalog.ru";
 
                             #region Печать текстовых строк и баркодов
-                            if (!string.IsNullOrEmpty(InputParams.Positions.TextString))
+                            try
                             {
-                                Params.Clear();
-                                Params = System.Text.Encoding.GetEncoding(1251).GetBytes(InputParams.Positions.TextString).ToList();
-                                Params.Add(0x00);
+                                if (!string.IsNullOrEmpty(InputParams.Positions.TextString))
+                                {
+                                    Params.Clear();
+                                    Params = System.Text.Encoding.GetEncoding(1251).GetBytes(InputParams.Positions.TextString).ToList();
+                                    Params.Add(0x00);
 
-                                Input = Interface.CommandGenerator.GetCommand(Interface.Command.PrintText, Params.ToArray());
-                                Port.Write(Input, 0, Input.Length);
-                                Output = Interface.PortHelper.ReadResponse(Port);
+                                    Input = Interface.CommandGenerator.GetCommand(Interface.Command.PrintText, Params.ToArray());
+                                    Port.Write(Input, 0, Input.Length);
+                                    Output = Interface.PortHelper.ReadResponse(Port);
+                                }
+
+                                if (InputParams.Positions.Barcode != null && InputParams.Positions.Barcode.BarcodeType == "QR")
+                                {
+                                    Params.Clear();
+                                    Params = System.Text.Encoding.GetEncoding(1251).GetBytes(InputParams.Positions.Barcode.Value).ToList();
+                                    Params.Add(0x00);
+
+                                    Input = Interface.CommandGenerator.GetCommand(Interface.Command.PrintQR, Params.ToArray());
+                                    Port.Write(Input, 0, Input.Length);
+                                    Output = Interface.PortHelper.ReadResponse(Port);
+                                }
                             }
-
-                            if (InputParams.Positions.Barcode != null && InputParams.Positions.Barcode.BarcodeType == "QR")
+                            catch (Exception)
                             {
-                                Params.Clear();
-                                Params = System.Text.Encoding.GetEncoding(1251).GetBytes(InputParams.Positions.Barcode.Value).ToList();
-                                Params.Add(0x00);
-
-                                Input = Interface.CommandGenerator.GetCommand(Interface.Command.PrintQR, Params.ToArray());
-                                Port.Write(Input, 0, Input.Length);
-                                Output = Interface.PortHelper.ReadResponse(Port);
+                                //чек уже зарегистрирован: сбой печати текста и QR его не отменяет
                             }
                             #endregion
 
@@ -779,7 +786,7 @@ namespace CalriMex
                 Strings.Add(string.Empty);
                 Strings.Add(string.Empty);
 
-                System.IO.Ports.SerialPort Port = Devices[PortName];
+                System.IO.Ports.SerialPort Port = Devices[DeviceID];
                 byte[] Input;
                 byte[] Result;
 
@@ -828,8 +835,8 @@ namespace CalriMex
             try
             {
                 int CashValue = (int)Math.Round(Math.Abs(Amount) * 100, 0);
-                byte[] InParams = new byte[3] { (byte)(Amount > 0 ? 1 : 0), (byte)(CashValue), (byte)(CashValue >> 8) };
-                System.IO.Ports.SerialPort Port = Devices[PortName];
+                byte[] InParams = new byte[5] { (byte)(Amount > 0 ? 1 : 0), (byte)(CashValue), (byte)(CashValue >> 8), (byte)(CashValue >> 16), (byte)(CashValue >> 24) };
+                System.IO.Ports.SerialPort Port = Devices[DeviceID];
 
                 byte[] Input = Interface.CommandGenerator.GetCommand(Interface.Command.CashInOutcome, InParams);
                 Port.Write(Input, 0, Input.Length);
@@ -854,7 +861,7 @@ namespace CalriMex
         {
             try
             {
-                System.IO.Ports.SerialPort Port = Devices[PortName];
+                System.IO.Ports.SerialPort Port = Devices[DeviceID];
 
                 //отправляем команду
                 byte[] Input = Interface.CommandGenerator.GetCommand(Interface.Command.PrintXReport);
@@ -887,7 +894,7 @@ namespace CalriMex
         {
             try
             {
-                System.IO.Ports.SerialPort Port = Devices[PortName];
+                System.IO.Ports.SerialPort Port = Devices[DeviceID];
 
                 //отправляем команду
                 byte[] Input = Interface.CommandGenerator.GetCommand(Interface.Command.GetStatus);
@@ -928,7 +935,7 @@ namespace CalriMex
         {
             try
             {
-                System.IO.Ports.SerialPort Port = Devices[PortName];
+                System.IO.Ports.SerialPort Port = Devices[DeviceID];
 
                 //отправляем команду
                 byte[] Input = Interface.CommandGenerator.GetCommand(Interface.Command.PrintSettlementsReport);
@@ -961,7 +968,7 @@ namespace CalriMex
         {
             try
             {
-                System.IO.Ports.SerialPort Port = Devices[PortName];
+                System.IO.Ports.SerialPort Port = Devices[DeviceID];
 
                 byte[] Input = Interface.CommandGenerator.GetCommand(Interface.Command.OpenCashDrawer);
                 Port.Write(Input, 0, Input.Length);

@@ -138,6 +138,11 @@ namespace TORRALINDriverTests
 
             Assert.False(Driver.ProcessCheck(DeviceID, "Иванов", false, string.Format(Check, 50, 41), ref Number, ref Session, ref Sign, ref Site));
             AssertLastError(2, "Неверные параметры команды");
+
+            //чек не открыт на ККТ
+            Assert.True(Driver.OpenCashDrawer(DeviceID));
+            Assert.True(Printed("Денежный ящик открыт"));
+            Assert.DoesNotContain(Paper, x => x.StartsWith("Чек:"));
         }
 
         [Fact]
@@ -154,9 +159,9 @@ namespace TORRALINDriverTests
         [Fact]
         public void CashInAndOut()
         {
-            Assert.True(Driver.НапечататьЧекВнесенияВыемки(DeviceID, 100));
+            Assert.True(Driver.НапечататьЧекВнесенияВыемки(DeviceID, 1000));
             Assert.True(Driver.CashInOutcome(DeviceID, -40.5));
-            Assert.True(Printed("Выплата 40.50, в ящике 59.50"));
+            Assert.True(Printed("Выплата 40.50, в ящике 959.50"));
         }
 
         [Fact]
@@ -198,12 +203,15 @@ namespace TORRALINDriverTests
         }
 
         [Fact]
-        public void OpenWithoutKKTFails()
+        public void OpenWithoutKKTFails_OtherPortLeavesDevice()
         {
-            string Other = null;
-            Driver.SetParameter("Port", 92);
-            Assert.False(Driver.Open(ref Other));
+            string OtherID = null;
+            TORRALINDriver Other = new TORRALINDriver();
+            Other.SetParameter("Port", 92);
+            Assert.False(Other.Open(ref OtherID));
             AssertLastError(500, "Ошибка связи с ККТ");
+
+            Assert.True(Driver.OpenCashDrawer(DeviceID));
         }
     }
 }

@@ -28,7 +28,13 @@ namespace CalriMex.Interface
         {
             byte[] Buffer = new byte[Count];
             for (int Offset = 0; Offset < Count; )
-                Offset += Port.Read(Buffer, Offset, Count - Offset);
+            {
+                int Got = Port.Read(Buffer, Offset, Count - Offset);
+                //линия закрыта: ответа не будет
+                if (Got == 0)
+                    throw new TimeoutException("Линия закрыта");
+                Offset += Got;
+            }
             return Buffer;
         }
     }

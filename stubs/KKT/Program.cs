@@ -174,7 +174,7 @@ namespace CalriMex.Stubs
                     return Answer(0);
 
                 case Command.CashInOutcome:
-                    int Sum = Data[1] + (Data[2] << 8);
+                    int Sum = Data[1] + (Data[2] << 8) + (Data[3] << 16) + (Data[4] << 24);
                     Cash += Data[0] == 1 ? Sum : -Sum;
                     Console.WriteLine("{0} {1:0.00}, в ящике {2:0.00}", Data[0] == 1 ? "Внесение" : "Выплата", Sum / 100m, Cash / 100m);
                     return Answer(0);
