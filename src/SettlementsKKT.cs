@@ -52,7 +52,7 @@ public interface IAsyncEvent
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 public interface IStatusLine
 {
-	void SetStarusLine([MarshalAs(UnmanagedType.BStr)]string bstrStatusLine);
+	void SetStatusLine([MarshalAs(UnmanagedType.BStr)]string bstrStatusLine);
 	void ResetStatusLine();
 }
 
