@@ -1,6 +1,6 @@
 /////////////////////////////////////////////////////////////////////////////
 //
-//  Γлобальные интерфейсные функции 1С:Предприятие 8.
+//  Глобальные интерфейсные функции 1С:Предприятие 8.
 //
 //  Модуль реализации поддержки подключаемого оборудования драйвера.
 //  Драйвер предназначен для работы с фискальнымми регистраторами.
@@ -79,7 +79,7 @@ namespace CalriMex
 		Boolean ПолучитьОписание(ref String Наименование, ref String Описание, 
 				   ref String ТипОборудования, ref int РевизияИнтерфейса, 
 				   ref Boolean ИнтеграционнаяБиблиотека, ref Boolean ОсновнойДрайверУстановлен, 
-				   ref String URLCкачивания);
+				   ref String URLСкачивания);
 		Boolean GetDescription(ref String Name, ref String Description, 
 				   ref String EquipmentType, ref int InterfaceRevision, 
 				   ref Boolean IntegrationLibrary, ref Boolean MainDriverInstalled, 

@@ -87,9 +87,9 @@ namespace CalriMex
             return "2.1";
         }
 
-        public bool ПолучитьОписание(ref string Наименование, ref string Описание, ref string ТипОборудования, ref int РевизияИнтерфейса, ref bool ИнтеграционнаяБиблиотека, ref bool ОсновнойДрайверУстановлен, ref string URLCкачивания)
+        public bool ПолучитьОписание(ref string Наименование, ref string Описание, ref string ТипОборудования, ref int РевизияИнтерфейса, ref bool ИнтеграционнаяБиблиотека, ref bool ОсновнойДрайверУстановлен, ref string URLСкачивания)
         {            
-            return GetDescription(ref Наименование, ref Описание, ref ТипОборудования, ref РевизияИнтерфейса, ref ИнтеграционнаяБиблиотека, ref ОсновнойДрайверУстановлен, ref URLCкачивания);
+            return GetDescription(ref Наименование, ref Описание, ref ТипОборудования, ref РевизияИнтерфейса, ref ИнтеграционнаяБиблиотека, ref ОсновнойДрайверУстановлен, ref URLСкачивания);
         }
 
         public bool GetDescription(ref string Name, ref string Description, ref string EquipmentType, ref int InterfaceRevision, ref bool IntegrationLibrary, ref bool MainDriverInstalled, ref string DownloadURL)
